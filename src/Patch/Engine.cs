@@ -382,7 +382,7 @@ public sealed class Engine
             // hashed.
             if (f.Mtime is not null && f.Mtime == fi.LastWriteTimeUtc.ToFileTimeUtc()) continue;
             var h = await HashFileAsync(fi.FullName, ct);
-            if (h != f.Sha256) bad.Add(f.Path);
+            if (!string.Equals(h, f.Sha256, StringComparison.OrdinalIgnoreCase)) bad.Add(f.Path);
         }
         return bad;
     }
@@ -1247,7 +1247,7 @@ public sealed class Engine
             // An Ed25519 signature is always 64 bytes. Any other length fails without calling the
             // verifier.
             if (s.Length != 64) return false;
-            var key = new Ed25519PublicKeyParameters(Convert.FromHexString("ec0e4aa8ff63e5bf431b55ab2a51eaf8bd0e534793c5650793bd09cc0467143a"), 0);
+            var key = new Ed25519PublicKeyParameters(Convert.FromHexString(PatchKeys.PublicKeyHex), 0);
             var v = new Ed25519Signer();
             v.Init(false, key);
             v.BlockUpdate(data, 0, data.Length);

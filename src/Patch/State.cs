@@ -7,5 +7,5 @@ public enum State
     /// The window holds one of these at a time; adding a value means the window needs a display for
     /// it.
     /// </summary>
-    Checking, Installing, Updating, Assembling, Ready, Offline, Refused, GameOpen, NoRoom, Repairing, PatcherUpdate, Error
+    Checking, Installing, Updating, Assembling, Ready, Offline, VerifyFailed, Refused, GameOpen, NoRoom, Repairing, PatcherUpdate, Error
 }
