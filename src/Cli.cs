@@ -27,13 +27,10 @@ public static class Cli
         engine.Progress += p =>
         {
             var line = $"{p.State}: {p.Line}" + (p.Clause == "" ? "" : " · " + p.Clause);
-            lock (Json)
-            {
-                // The ticker repeats a line while nothing moves; only a new one is written.
-                if (line == last) return;
-                last = line;
-                Console.WriteLine(line);
-            }
+            // The ticker repeats a line while nothing moves; only a new one is written.
+            if (line == last) return;
+            last = line;
+            Console.WriteLine(line);
         };
         var res = await engine.RunAsync(o.Repair, CancellationToken.None);
         Console.WriteLine(JsonSerializer.Serialize(res, Json));
