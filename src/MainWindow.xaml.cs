@@ -19,7 +19,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _options = options;
         _engine = Cli.NewEngine(options, Settings.Load());
-        _engine.Progress += p => Dispatcher.BeginInvoke(() => Show(p));
+        _engine.Progress += p => Dispatcher.BeginInvoke(() => ShowProgress(p));
 
         if (_engine.Settings.WindowLeft is { } left && _engine.Settings.WindowTop is { } top)
         {
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     {
         if (_options.ScreenshotState is { } state)
         {
-            Show(new Progress { State = state, PlayLive = state == State.Ready, PlayLabel = "PLAY" });
+            ShowProgress(new Progress { State = state, PlayLive = state == State.Ready, PlayLabel = "PLAY" });
             return;
         }
         _ = PollRealmAsync(_closing.Token);
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
         State.Error => "Something went wrong",
     };
 
-    void Show(Progress p)
+    void ShowProgress(Progress p)
     {
         Headline.Text = HeadlineOf(p.State);
         LineText.Text = p.Line;
