@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using RenriDex;
 using RenriDex.Patch;
 using Xunit;
 
@@ -142,5 +143,26 @@ public sealed class JobTests : IDisposable
         File.WriteAllText(news, "{ not json");
         var r = await f.Run(f.Dir("install"));
         Assert.Equal("Ready", r.Result.State());
+    }
+
+    [Fact]
+    public void Uninstall_keeps_settings_and_logs_unless_the_profile_goes_too()
+    {
+        var home = Installer.Home;
+        Directory.CreateDirectory(Path.Combine(home, "data"));
+        File.WriteAllText(Path.Combine(home, "data", "a.pak"), "a");
+        File.WriteAllText(Path.Combine(home, "TallevelOnline.exe"), "exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(Settings.PathOf)!);
+        File.WriteAllText(Settings.PathOf, "{}");
+
+        // Off Windows the registry step fails, which Uninstall notes and counts: the files are checked, not its code.
+#pragma warning disable CA1416
+        Installer.Uninstall(false, _ => { });
+        Assert.Equal(Path.Combine(home, "Patcher"), Assert.Single(Directory.EnumerateFileSystemEntries(home)));
+        Assert.True(File.Exists(Settings.PathOf));
+
+        Installer.Uninstall(true, _ => { });
+#pragma warning restore CA1416
+        Assert.Empty(Directory.EnumerateFileSystemEntries(home));
     }
 }
