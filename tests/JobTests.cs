@@ -45,7 +45,8 @@ public sealed class JobTests : IDisposable
         f.Put("c.pak", Fixture.Bytes(4, 100));
         f.Publish("2");
 
-        var r = await f.Run(f.Dir("install"));
+        // The same folder given with a trailing separator.
+        var r = await f.Run(f.Dir("install") + Path.DirectorySeparatorChar);
         Assert.Equal(0, r.Code);
         Assert.False(File.Exists(Installed("install", "b.pak")));
         Assert.Equal(a, File.ReadAllBytes(Installed("install", "a.pak")));

@@ -67,7 +67,7 @@ public sealed class Engine
 
     public Engine(string installDir, string manifestUrl, Settings settings)
     {
-        InstallDir = Path.GetFullPath(installDir);
+        InstallDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(installDir));
         ManifestUrl = manifestUrl;
         Settings = settings;
         Log = new Log(InstallDir);
