@@ -104,7 +104,7 @@ public partial class App : Application
     private static void FrontOther()
     {
         int me = Environment.ProcessId;
-        foreach (var p in Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension("RenriDex.exe")))
+        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(PatchKeys.PatcherExe)))
             using (p)
             {
                 // Skips this process and any patcher with no main window, such as a CLI run.

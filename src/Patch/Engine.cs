@@ -42,7 +42,7 @@ public sealed class Engine
 
     /// <summary>The exe as the remote manifest names it. Re-read from the last manifest on disk if
     /// the check never succeeded, so PLAY still works for an already-installed client.</summary>
-    public string ExeName => Remote?.Exe ?? Local?.Exe ?? "TallevelOnline.exe";
+    public string ExeName => Remote?.Exe ?? Local?.Exe ?? PatchKeys.GameExeDefault;
     public string ExePath => Path.Combine(InstallDir, ExeName);
 
     /// <summary>Allow this run to re-exec into the new patcher when the remote says we're out
@@ -394,7 +394,7 @@ public sealed class Engine
         var own = Environment.ProcessPath;
         // Only a process running under this exact file name replaces itself. Under any other name
         // the self-update is skipped.
-        if (own is null || !Path.GetFileName(own).Equals("RenriDex.exe", StringComparison.OrdinalIgnoreCase))
+        if (own is null || !Path.GetFileName(own).Equals(PatchKeys.PatcherExe, StringComparison.OrdinalIgnoreCase))
             return false;
         var p = Remote!.Patcher!;
         var ourSha = await HashFileAsync(own, ct);

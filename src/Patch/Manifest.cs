@@ -19,7 +19,7 @@ public sealed class Manifest
 
     [JsonPropertyName("schema")]   public int          Schema    { get; set; } = 1;
     [JsonPropertyName("build")]    public string       Build     { get; set; } = "";
-    [JsonPropertyName("exe")]      public string       Exe       { get; set; } = "TallevelOnline.exe";
+    [JsonPropertyName("exe")]      public string       Exe       { get; set; } = PatchKeys.GameExeDefault;
     /// <summary>Appended to the executable's own command line, in order.</summary>
     [JsonPropertyName("launch_args")] public List<string> LaunchArgs { get; set; } = [];
     [JsonPropertyName("files")]    public List<FileEntry> Files     { get; set; } = [];
