@@ -1211,10 +1211,9 @@ public sealed class Engine
             // process.
             var psi = new ProcessStartInfo(ExePath) { WorkingDirectory = InstallDir, UseShellExecute = true };
             var args = Remote?.LaunchArgs ?? Local?.LaunchArgs ?? new();
-            var shown = new List<string>(args);
-            foreach (var a in shown) psi.ArgumentList.Add(a);
+            foreach (var a in args) psi.ArgumentList.Add(a);
             Process.Start(psi);
-            Log.Write($"PLAY: {ExePath} {string.Join(' ', shown)}");
+            Log.Write($"PLAY: {ExePath} {string.Join(' ', args)}");
             return true;
         }
         catch (Exception ex)
