@@ -474,7 +474,7 @@ public sealed class Engine
     }
 
     /// <summary>
-    /// Remove the binaries a previous update set aside (Patcher.exe.old, .old1, ...) and a
+    /// Remove the binaries a previous update set aside (RenriDex.exe.old, .old1, ...) and a
     /// half-made .new. Best-effort: anything still running holds its file, and that is simply
     /// kept until the next run, when that process is long gone.
     /// </summary>
